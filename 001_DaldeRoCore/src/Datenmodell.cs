@@ -13,13 +13,13 @@ public sealed record Einstellungen
     public Guid? LetzterEmpfaenger { get; init; }
 
     /// <summary>Die zuletzt gewählte Währung.</summary>
-    public Waehrung Waehrung { get; init; } = Waehrung.Franken;
+    public Waehrung Waehrung { get; init; } = Waehrung.CHF;
 
     /// <summary>Die Sprache des Zahlteils.</summary>
     public Sprache Sprache { get; init; } = Sprache.Deutsch;
 
     /// <summary>Das Papierformat des Zahlteils.</summary>
-    public Ausgabeformat Format { get; init; } = Ausgabeformat.A6;
+    public Ausgabeformat Format { get; init; } = Ausgabeformat.NurZahlteil;
 
     /// <summary>Das Begleitschreiben, das vorausgefüllt erscheint.</summary>
     public Brief Brief { get; init; } = new()
@@ -32,7 +32,7 @@ public sealed record Einstellungen
     public bool SerieEinPdf { get; init; } = true;
 
     /// <summary>Wie die Referenznummer beschaffen ist.</summary>
-    public ReferenzArt ReferenzArt { get; init; } = ReferenzArt.Keine;
+    public ReferenzArt ReferenzArt { get; init; } = ReferenzArt.Ohne;
 }
 
 /// <summary>

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DaldeRo.Core;
 
 /// <summary>
@@ -16,6 +18,7 @@ public sealed record Adresse
     /// <summary>
     /// Wahr, wenn nichts ausser dem Land drinsteht: ein leeres Formular hat Land CH.
     /// </summary>
+    [JsonIgnore]
     public bool IstLeer =>
         string.IsNullOrWhiteSpace(Name) && string.IsNullOrWhiteSpace(Strasse) && string.IsNullOrWhiteSpace(Hausnummer)
         && string.IsNullOrWhiteSpace(Plz) && string.IsNullOrWhiteSpace(Ort);

@@ -27,6 +27,8 @@ public static partial class Spalten
         new(Spaltenart.Waehrung, ["wahrung", "wahrg", "monnaie", "devise", "valuta", "currency"]),
         new(Spaltenart.Mitteilung, ["mitteilung", "zahlungszweck", "zweck", "verwendungszweck", "communication", "message", "comunicazione", "zusatzlicheinformationen"]),
         new(Spaltenart.Referenz, ["referenz", "reference", "riferimento", "qrreferenz", "scor", "scorreferenz", "referenznummer"]),
+        new(Spaltenart.Tierhalternummer, ["tierhalternummer"]),
+        new(Spaltenart.Tier, ["tier"]),
         new(Spaltenart.Nummer, ["nummer", "mitgliedernummer", "mitgliednr", "mitgliedsnummer", "kundennummer", "kundennr", "rechnungsnummer", "rechnungsnr", "id", "numero", "nrmitglied", "mitglnr", "mitgliedernr", "mitgliednummer", "membre", "nomembre"]),
     ];
 

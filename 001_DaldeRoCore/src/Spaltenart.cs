@@ -18,4 +18,6 @@ public enum Spaltenart
     Mitteilung,
     Referenz,
     Nummer,
+    Tierhalternummer,
+    Tier,
 }

@@ -71,13 +71,13 @@ public static class Selbsttest
                 if (pdf.Length < 1000 || Encoding.ASCII.GetString(pdf, 0, 5) != "%PDF-") throw new InvalidOperationException("Kein PDF.");
                 // Only the QR payment part is kept on disk, and only if the data folder could be
                 // created.
-                if (format == Ausgabeformat.QrZahlteil && ordner != null) File.WriteAllBytes(ordner.Datei("Selbsttest.pdf"), pdf);
+                if (format == Ausgabeformat.ZahlteilMitEmpfangsschein && ordner != null) File.WriteAllBytes(ordner.Datei("Selbsttest.pdf"), pdf);
                 return $"{pdf.Length / 1024} KB";
             });
 
         Schritt("Vorschau mit SkiaSharp", () =>
         {
-            var (png, passt) = Ausgabe.Png(Beispiel.Rechnung, Ausgabeformat.QrZahlteil, 96, Beispiel.Brief);
+            var (png, passt) = Ausgabe.Png(Beispiel.Rechnung, Ausgabeformat.ZahlteilMitEmpfangsschein, 96, Beispiel.Brief);
             // Besides a minimum size, this checks part of the PNG file signature.
             if (png.Length < 5000 || png[1] != 0x50 || png[2] != 0x4E || png[3] != 0x47) throw new InvalidOperationException("Kein PNG.");
             if (!passt) throw new InvalidOperationException("Brieftext passt nicht.");
@@ -98,7 +98,7 @@ public static class Selbsttest
                 throw new InvalidOperationException(zeilen.FirstOrDefault(z => !z.IstOk)?.Hinweise[0].Text ?? "Anzahl Zeilen falsch.");
             if (csv.Zeilen.Count != 3) throw new InvalidOperationException("CSV hat nicht drei Zeilen.");
 
-            byte[] zusammen = Ausgabe.Zusammenfuegen(zeilen.Select(z => Ausgabe.Pdf(z.Rechnung, Ausgabeformat.KlassischMitTrennlinie)), "Selbsttest");
+            byte[] zusammen = Ausgabe.Zusammenfuegen(zeilen.Select(z => Ausgabe.Pdf(z.Rechnung, Ausgabeformat.ZahlteilMitEmpfangsschein)), "Selbsttest");
             return $"3 Zeilen, ein PDF mit {zusammen.Length / 1024} KB";
         });
 

@@ -123,7 +123,7 @@ public sealed class HauptVm : Beobachtbar, IDisposable
     _waehrung = einst.Waehrung;
     // None of the format toggles stands for NurZahlteil, so a stored NurZahlteil loads as
     // Zahlteil.
-    _format = einst.Format == Ausgabeformat.NurZahlteil ? Ausgabeformat.Zahlteil : einst.Format;
+    _format = einst.Format == Ausgabeformat.NurZahlteil ? Ausgabeformat.ZahlteilMitEmpfangsschein : einst.Format;
     // An unknown stored language falls back to the first entry.
     _sprache = Sprachen.FirstOrDefault(s => s.Wert == einst.Sprache) ?? Sprachen[0];
     _serieEinPdf = einst.SerieEinPdf;
@@ -336,8 +336,8 @@ public sealed class HauptVm : Beobachtbar, IDisposable
   /// <summary>
   /// The radio buttons send false when another option is chosen. Only true changes the currency.
   /// </summary>
-  public bool IstChf { get => Waehrung == Waehrung.Chf; set { if (value) Waehrung = Waehrung.Chf; } }
-  public bool IstEur { get => Waehrung == Waehrung.Eur; set { if (value) Waehrung = Waehrung.Eur; } }
+  public bool IstChf { get => Waehrung == Waehrung.CHF; set { if (value) Waehrung = Waehrung.CHF; } }
+  public bool IstEur { get => Waehrung == Waehrung.EUR; set { if (value) Waehrung = Waehrung.EUR; } }
 
   private string _waehrungFehler;
   public string WaehrungFehler { get => _waehrungFehler; private set { if (Setze(ref _waehrungFehler, value)) Geaendert(nameof(HatWaehrungFehler)); } }
@@ -360,21 +360,21 @@ public sealed class HauptVm : Beobachtbar, IDisposable
       Anstossen();
     }
   }
-  public bool IstOhneReferenz { get => ReferenzArt == ReferenzArt.OhneReferenz; set { if (value) ReferenzArt = ReferenzArt.OhneReferenz; } }
-  public bool IstQrReferenz { get => ReferenzArt == ReferenzArt.Qr; set { if (value) ReferenzArt = ReferenzArt.Qr; } }
+  public bool IstOhneReferenz { get => ReferenzArt == ReferenzArt.Ohne; set { if (value) ReferenzArt = ReferenzArt.Ohne; } }
+  public bool IstQrReferenz { get => ReferenzArt == ReferenzArt.QrReferenz; set { if (value) ReferenzArt = ReferenzArt.QrReferenz; } }
   public bool IstScor { get => ReferenzArt == ReferenzArt.Scor; set { if (value) ReferenzArt = ReferenzArt.Scor; } }
   /// <summary>
   /// In the series the reference comes from the list, so the field is hidden.
   /// </summary>
-  public bool ZeigtReferenzFeld => ReferenzArt != ReferenzArt.OhneReferenz && IstEinzeln;
+  public bool ZeigtReferenzFeld => ReferenzArt != ReferenzArt.Ohne && IstEinzeln;
   public string ReferenzPlatzhalter => ReferenzArt == ReferenzArt.Scor
     ? "z. B. 2027-104 oder RF18 5390 0754 7034"
     : "z. B. Rechnungsnummer 104";
   public string ReferenzErklaerung => (ReferenzArt, IstSerie) switch
   {
-    (ReferenzArt.Qr, false) => "Nur mit QR-IBAN und CHF. Gib eine Nummer ein, die App ergänzt Nullen und Prüfziffer.",
+    (ReferenzArt.QrReferenz, false) => "Nur mit QR-IBAN und CHF. Gib eine Nummer ein, die App ergänzt Nullen und Prüfziffer.",
     (ReferenzArt.Scor, false) => "Internationale Referenz (beginnt mit RF), mit normaler IBAN in CHF oder EUR. Für Zahlungen aus dem Euroraum die übliche Wahl.",
-    (ReferenzArt.OhneReferenz, _) => "Ohne Referenz: Die Mitteilung zeigt, wofür die Zahlung ist. Geht mit der normalen IBAN.",
+    (ReferenzArt.Ohne, _) => "Ohne Referenz: Die Mitteilung zeigt, wofür die Zahlung ist. Geht mit der normalen IBAN.",
     _ => "Die Referenz kommt aus der Spalte «Referenz» oder «Nummer» der Liste, sonst aus Datum und Zeile. Prüfziffern rechnet die App.",
   };
 
@@ -406,14 +406,14 @@ public sealed class HauptVm : Beobachtbar, IDisposable
     }
   }
 
-  public bool IstA4 { get => Format == Ausgabeformat.A4; set { if (value) Format = Ausgabeformat.A4; } }
-  public bool IstZahlteil { get => Format == Ausgabeformat.Zahlteil; set { if (value) Format = Ausgabeformat.Zahlteil; } }
+  public bool IstA4 { get => Format == Ausgabeformat.A4MitBrief; set { if (value) Format = Ausgabeformat.A4MitBrief; } }
+  public bool IstZahlteil { get => Format == Ausgabeformat.ZahlteilMitEmpfangsschein; set { if (value) Format = Ausgabeformat.ZahlteilMitEmpfangsschein; } }
   public bool IstA4NurZahlteil { get => Format == Ausgabeformat.A4NurZahlteil; set { if (value) Format = Ausgabeformat.A4NurZahlteil; } }
   public string FormatErklaerung => Format switch
   {
-    Ausgabeformat.A4 => "Oben ein kurzer Brief, unten Zahlteil und Empfangsschein. Für die Post auf A4 mit Perforation drucken. Die Adresse passt in ein Couvert C5 oder C6/5 mit Fenster rechts.",
+    Ausgabeformat.A4MitBrief => "Oben ein kurzer Brief, unten Zahlteil und Empfangsschein. Für die Post auf A4 mit Perforation drucken. Die Adresse passt in ein Couvert C5 oder C6/5 mit Fenster rechts.",
     Ausgabeformat.A4NurZahlteil => "A4 ohne Brief: unten Zahlteil und Empfangsschein. Zum Drucken auf A4 mit Perforation oder als letzte Seite zu einer eigenen Rechnung.",
-    Ausgabeformat.Zahlteil => "Ohne A4-Seite: nur Empfangsschein und Zahlteil mit der Trennlinie darüber (210 × 110 mm). Zum Einfügen in ein eigenes Dokument.",
+    Ausgabeformat.ZahlteilMitEmpfangsschein => "Ohne A4-Seite: nur Empfangsschein und Zahlteil mit der Trennlinie darüber (210 × 110 mm). Zum Einfügen in ein eigenes Dokument.",
     _ => "Nur der Zahlteil ohne Empfangsschein.",
   };
   public double PapierBreite => QrRechnung.Seite(Format).Item1;
@@ -562,9 +562,9 @@ public sealed class HauptVm : Beobachtbar, IDisposable
       // Eine Liste nach Tierhalter-Schema zeigt, dass hier eine QR-Referenz gemeint ist,
       // sofern die eingetragene IBAN eine QR-IBAN ist.
       if ((zuordnung.ContainsKey(Spaltenart.Tierhalternummer) || zuordnung.ContainsKey(Spaltenart.Tier))
-        && ReferenzArt == ReferenzArt.OhneReferenz
+        && ReferenzArt == ReferenzArt.Ohne
         && Pruefziffern.IstQrIban(Pruefziffern.IbanKompakt(Iban.Wert)))
-        ReferenzArt = ReferenzArt.Qr;
+        ReferenzArt = ReferenzArt.QrReferenz;
       Meldung = null;
     }
     catch (TabellenFehler e)
@@ -747,9 +747,9 @@ public sealed class HauptVm : Beobachtbar, IDisposable
     // A QR-IBAN needs a QR reference, so the type is switched here. The field is written directly
     // instead of through the ReferenzArt setter, because the setter would call Anstossen and queue
     // a second recalculation right after this one. The notifications are raised by hand instead.
-    if (IbanInfo is not null && Pruefziffern.IstQrIban(iban) && ReferenzArt == ReferenzArt.OhneReferenz)
+    if (IbanInfo is not null && Pruefziffern.IstQrIban(iban) && ReferenzArt == ReferenzArt.Ohne)
     {
-      _referenzArt = ReferenzArt.Qr;
+      _referenzArt = ReferenzArt.QrReferenz;
       _einstellungenGeaendert = true;
       AlleReferenzGeaendert();
     }
@@ -768,7 +768,7 @@ public sealed class HauptVm : Beobachtbar, IDisposable
         Zahler = null,
         Referenz = ReferenzArt switch
         {
-          ReferenzArt.Qr => "210000000003139471430009017",
+          ReferenzArt.QrReferenz => "210000000003139471430009017",
           ReferenzArt.Scor => "RF18539007547034",
           _ => "",
         },
@@ -801,7 +801,7 @@ public sealed class HauptVm : Beobachtbar, IDisposable
     var titel = IstSerie ? ZeilenTitel(GewaehlteZeile) : "";
     var werte = IstSerie ? GewaehlteZeile.Zeile.Werte : null;
     // Letter hints exist only for A4 with a letter. An empty result becomes null.
-    BriefInfo = Format == Ausgabeformat.A4 && angezeigt is not null
+    BriefInfo = Format == Ausgabeformat.A4MitBrief && angezeigt is not null
       ? string.Join("\n", Ausgabe.BriefHinweise(angezeigt, AktuellerBrief(), werte)) is { Length: > 0 } bh ? bh : null
       : null;
     if (IstSerie && GewaehlteZeile.IstOhneRechnung)
@@ -989,7 +989,7 @@ public sealed class HauptVm : Beobachtbar, IDisposable
     var format = Format;
     // Lower resolution for full A4 pages than for the slip alone. At 210 mm wide, A4 at 150 dpi is
     // about 1240 px, and the 210 × 110 mm slip at 220 dpi is about 1819 px.
-    var dpi = format is Ausgabeformat.A4 or Ausgabeformat.A4NurZahlteil ? 150 : 220;
+    var dpi = format is Ausgabeformat.A4MitBrief or Ausgabeformat.A4NurZahlteil ? 150 : 220;
     var brief = AktuellerBrief();
     Task.Run(() =>
     {
@@ -1095,7 +1095,7 @@ public sealed class HauptVm : Beobachtbar, IDisposable
     {
       ziel = einPdf
         ? await _dateien.PdfSpeichernUnterAsync($"{listenname} QR-Rechnungen.pdf")
-        : await _dateien.OrdnerWaehlenAsync();
+        : await _dateien.OrdnerWaehlenAsync("Ordner für die PDFs wählen");
       // Je Zeile ein PDF: alle Rechnungen und die Kontrollliste kommen in einen eigenen Ordner.
       if (ziel is not null && !einPdf) ziel = NeuerUnterordner(ziel, $"{listenname} QR-Rechnungen");
     }

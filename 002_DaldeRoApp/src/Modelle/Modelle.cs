@@ -244,9 +244,10 @@ public sealed class DialogVm
 
     public DialogVm(
         string titel, string text, string jaText, Action ja,
-        string? neinText = null, Action? nein = null, string? extraText = null, Action? extra = null, bool neinIstAbbruch = true)
+        string? neinText = null, Action? nein = null, string? extraText = null, Action? extra = null, bool neinIstAbbruch = true, bool istGefaehrlich = false)
     {
         _neinIstAbbruch = neinIstAbbruch;
+        IstGefaehrlich = istGefaehrlich;
         ExtraText = extraText;
         // Missing actions become no-ops, so every button always has a command; HatExtra and
         // HatNein decide what is shown.
@@ -261,6 +262,9 @@ public sealed class DialogVm
 
     /// <summary>Was Escape tut: Abbrechen, wo es das gibt, sonst das Einzige, das der Dialog kann.</summary>
     public Befehl Escape => _neinIstAbbruch && HatNein ? Nein : Ja;
+
+    /// <summary>Ja löscht oder überschreibt etwas: Die Ansicht zeigt den Knopf rot.</summary>
+    public bool IstGefaehrlich { get; }
 
     /// <summary>Eine dritte, optionale Schaltfläche.</summary>
     public string? ExtraText { get; }

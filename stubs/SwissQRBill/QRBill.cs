@@ -30,7 +30,7 @@ public static class QRBill
         var m = result.Messages;
         var account = Compact(bill.Account);
         var qrIban = false;
-        if (account.Length != 21 || !(account.StartsWith("CH") || account.StartsWith("LI")))
+        if (account.Length != 21 || !(account.StartsWith("CH", StringComparison.Ordinal) || account.StartsWith("LI", StringComparison.Ordinal)))
             m.Add("account: must be a CH or LI IBAN of 21 characters");
         else if (!account.All(char.IsAsciiLetterOrDigit) || Mod97(account[4..] + account[..4]) != 1)
             m.Add("account: IBAN check digits are wrong");
@@ -58,7 +58,7 @@ public static class QRBill
                 break;
             case Bill.ReferenceTypeCredRef:
                 if (qrIban) m.Add("referenceType: SCOR needs an IBAN that is not a QR-IBAN");
-                if (reference.Length is < 5 or > 25 || !reference.StartsWith("RF") || !reference.All(char.IsAsciiLetterOrDigit)
+                if (reference.Length is < 5 or > 25 || !reference.StartsWith("RF", StringComparison.Ordinal) || !reference.All(char.IsAsciiLetterOrDigit)
                     || Mod97(reference[4..] + reference[..4]) != 1)
                     m.Add("reference: not a valid creditor reference (ISO 11649)");
                 break;
@@ -232,7 +232,7 @@ public static class QRBill
     }
 
     private static string FormatReference(string r) =>
-        r.StartsWith("RF") ? Blocks(r, 4) : r.Length == 27 ? r[..2] + " " + Blocks(r[2..], 5) : r;
+        r.StartsWith("RF", StringComparison.Ordinal) ? Blocks(r, 4) : r.Length == 27 ? r[..2] + " " + Blocks(r[2..], 5) : r;
 
     private static string Blocks(string s, int size)
     {

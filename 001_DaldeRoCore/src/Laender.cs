@@ -7,7 +7,7 @@ public static class Laender
 {
     /// <summary>
     /// Getrimmt und gross geschrieben, "" für null. Die alten Kürzel vor der PLZ (D, A, F, I, FL)
-    /// werden zu DE, AT, FR, IT und LI, wie bei Spalten.PlzOrtTrennen.
+    /// werden zu DE, AT, FR, IT und LI; so liest auch Spalten.PlzOrtTrennen das Kürzel vor der PLZ.
     /// </summary>
     public static string Normalisiert(string? code)
     {

@@ -219,17 +219,7 @@ public static partial class Spalten
         }
 
         // Ein Kürzel wie „D-“ oder „FL-“ vor der PLZ wird zum Ländercode
-        string? land = treffer.Groups[1].Success
-            ? treffer.Groups[1].Value.ToUpperInvariant() switch
-            {
-                "D" => "DE",
-                "A" => "AT",
-                "F" => "FR",
-                "I" => "IT",
-                "FL" => "LI",
-                var v => v,
-            }
-            : null;
+        string? land = treffer.Groups[1].Success ? Laender.Normalisiert(treffer.Groups[1].Value) : null;
         return (treffer.Groups[2].Value, treffer.Groups[3].Value.Trim(), land);
     }
 

@@ -31,7 +31,8 @@ public sealed class TestDateien(string ordner) : IDateiDienst
     public Task<string?> VorlageSpeichernUnterAsync(string vorschlag) => Task.FromResult<string?>(Path.Combine(ordner, vorschlag));
     public Task<string?> OrdnerWaehlenAsync(string titel) => Task.FromResult<string?>(ordner);
     public void ImSystemZeigen(string pfad) { }
-    public void Oeffnen(string pfad) { }
+    public List<string> Geoeffnet { get; } = [];
+    public void Oeffnen(string pfad) => Geoeffnet.Add(pfad);
 }
 
 public class AppTests
@@ -201,6 +202,17 @@ public class AppTests
         ja.Command!.Execute(null);
         Assert.False(vm.HatDialog);
         fenster.Close();
+    }
+
+    [AvaloniaFact]
+    public void Ueber_Escape_SchliesstOhneEtwasZuOeffnen()
+    {
+        var dateien = new TestDateien(_ablage);
+        var vm = new HauptVm(new Speicher(new Datenordner(_daten)), dateien);
+        vm.UeberZeigen();
+        vm.Dialog!.Escape.Execute(null);
+        Assert.False(vm.HatDialog);
+        Assert.Empty(dateien.Geoeffnet);
     }
 
     [Fact]

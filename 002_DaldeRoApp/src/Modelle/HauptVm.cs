@@ -693,7 +693,7 @@ public sealed class HauptVm : Beobachtbar, IDisposable
     + $"Lizenzen der verwendeten Bibliotheken und Schriften:\n\n{Lizenzen()}",
     "Schliessen", () => Dialog = null,
     "Datenordner zeigen", () => _dateien.Oeffnen(_speicher.Ordner.Pfad),
-    "bellato.example", () => _dateien.Oeffnen(Webseite));
+    "bellato.example", () => _dateien.Oeffnen(Webseite), neinIstAbbruch: false);
 
   // ---------------- Zustand und Berechnung ----------------
 

@@ -40,7 +40,7 @@ public class AppTests
     private readonly string _daten = Directory.CreateTempSubdirectory("daldero-daten-").FullName;
     private readonly string _ablage = Directory.CreateTempSubdirectory("daldero-ablage-").FullName;
 
-    private HauptVm NeuesVm() => new(new Speicher(new Datenordner(_daten)), new TestDateien(_ablage));
+    private HauptVm NeuesVm(TestDateien? dateien = null) => new(new Speicher(new Datenordner(_daten)), dateien ?? new TestDateien(_ablage));
 
     private static void Warte(Func<bool> fertig)
     {
@@ -208,7 +208,7 @@ public class AppTests
     public void Ueber_Escape_SchliesstOhneEtwasZuOeffnen()
     {
         var dateien = new TestDateien(_ablage);
-        var vm = new HauptVm(new Speicher(new Datenordner(_daten)), dateien);
+        var vm = NeuesVm(dateien);
         vm.UeberZeigen();
         vm.Dialog!.Escape.Execute(null);
         Assert.False(vm.HatDialog);

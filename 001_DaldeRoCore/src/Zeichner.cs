@@ -243,11 +243,11 @@ public static class Zeichner
             return gefunden;
         }
         // FormC normalisation and rune enumeration match Druckbar. A character is reported only
-        // when Druckbar turns it into "?".
+        // when Druckbar turns it into "?"; a "?" in the text itself is printable.
         foreach (Rune r in text.Normalize(NormalizationForm.FormC).EnumerateRunes())
         {
             string zeichen = r.ToString();
-            if (Druckbar(zeichen) == "?" && !gefunden.Contains(zeichen))
+            if (zeichen != "?" && Druckbar(zeichen) == "?" && !gefunden.Contains(zeichen))
             {
                 gefunden.Add(zeichen);
             }

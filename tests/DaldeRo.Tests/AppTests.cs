@@ -109,13 +109,22 @@ public class AppTests
         File.WriteAllBytes(liste, Tabellen.XlsxSchreiben(Tabellen.VorlageKopf, Tabellen.VorlageZeilen));
         var vm = NeuesVm();
         EmpfaengerAusfuellen(vm);
+        // Das Bild der einzelnen Rechnung, das beim Wechsel zur Serie ohne Liste noch gezeichnet
+        // wird, erscheint nicht mehr.
+        vm.Neuberechnen();
         vm.IstSerie = true;
+        vm.Neuberechnen();
+        var bis = DateTime.Now.AddSeconds(5);
+        while (vm.Vorschau is null && DateTime.Now < bis) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(10); }
+        Assert.Null(vm.Vorschau);
         vm.ListeLaden(liste);
         Assert.Equal(3, vm.SerienZeilen.Count);
         Assert.Equal("3 Einträge, alle bereit.", vm.SerieZusammenfassung);
         Assert.Equal("1 von 3", vm.ZeilenPosition);
 
         vm.SerieEinPdf = true;
+        // Ohne Brief im Format fragt die App nicht nach einem zu langen Brieftext.
+        vm.BriefText.Wert = string.Join("\n", Enumerable.Repeat("Eine Zeile, die den Brief füllt.", 40));
         Assert.Equal("3 Rechnungen im PDF gespeichert.", Ausfuehren(vm, vm.Hauptaktion));
         Assert.Equal(3, PdfReader.Open(Path.Combine(_ablage, "Mitglieder QR-Rechnungen.pdf"), PdfDocumentOpenMode.Import).PageCount);
         var kontrolle = Tabellen.Lesen(Path.Combine(_ablage, "Mitglieder Kontrollliste.xlsx"));
@@ -213,6 +222,30 @@ public class AppTests
         vm.Dialog!.Escape.Execute(null);
         Assert.False(vm.HatDialog);
         Assert.Empty(dateien.Geoeffnet);
+    }
+
+    [AvaloniaFact]
+    public void DateiDienst_OeffnetUndZeigtAufLinuxMitXdgOpen()
+    {
+        // Ein xdg-open vorne im PATH schreibt auf, was es öffnen soll.
+        var programme = Directory.CreateTempSubdirectory("daldero-bin-").FullName;
+        var protokoll = Path.Combine(programme, "geoeffnet.txt");
+        var skript = Path.Combine(programme, "xdg-open");
+        File.WriteAllText(skript, $"#!/bin/sh\necho \"$1\" >> '{protokoll}'\n");
+        File.SetUnixFileMode(skript, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", programme + ":" + path);
+        try
+        {
+            var dienst = new DateiDienst(new Window());
+            var datei = Path.Combine(_ablage, "QR-Rechnung.pdf");
+            dienst.Oeffnen(datei);
+            Warte(() => File.Exists(protokoll) && File.ReadAllLines(protokoll).Length == 1);
+            dienst.ImSystemZeigen(datei);
+            Warte(() => File.ReadAllLines(protokoll).Length == 2);
+            Assert.Equal([datei, _ablage], File.ReadAllLines(protokoll));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 
     [Fact]

@@ -83,8 +83,11 @@ public sealed class DateiDienst : IDateiDienst
         // öffnen.
         if (OperatingSystem.IsWindows())
             Starte("explorer.exe", "/select,", pfad);
-        else
+        else if (OperatingSystem.IsMacOS())
             Starte("open", "-R", pfad);
+        else
+            // Linux hat kein gemeinsames Hervorheben: xdg-open öffnet den Ordner, in dem die Datei liegt.
+            Starte("xdg-open", Path.GetDirectoryName(pfad)!);
     }
 
     public void Oeffnen(string pfad)
@@ -99,7 +102,8 @@ public sealed class DateiDienst : IDateiDienst
         }
         else
         {
-            Starte("open", pfad);
+            // `open` gibt es nur auf macOS; Linux-Desktops öffnen mit xdg-open.
+            Starte(OperatingSystem.IsMacOS() ? "open" : "xdg-open", pfad);
         }
     }
 

@@ -792,6 +792,7 @@ public sealed class HauptVm : Beobachtbar, IDisposable
 
     if (IstSerie && angezeigt is null)
     {
+      BildVerwerfen();
       VorschauTitel = "";
       VorschauAktuell = true;
       VorschauSetzen(null, false, HatListe ? "Keine Zeile gewählt." : "Wähle eine Excel- oder CSV-Liste. Hier siehst du dann jede Rechnung, bevor du die PDFs erstellst.");
@@ -1077,9 +1078,10 @@ public sealed class HauptVm : Beobachtbar, IDisposable
     var serie = _serie;
     var format = Format;
     var brief = AktuellerBrief();
-    // Only ready rows are rendered. The letter is checked for every one of them before asking.
+    // Only ready rows are rendered. With A4MitBrief, the only format that prints the letter, it is
+    // checked for every one of them before asking.
     var bereit = serie.Where(z => z.IstOk).ToList();
-    var zuLang = bereit.Where(z => !Ausgabe.BriefPasst(z.Rechnung, brief, z.Werte)).ToList();
+    var zuLang = bereit.Where(z => format == Ausgabeformat.A4MitBrief && !Ausgabe.BriefPasst(z.Rechnung, brief, z.Werte)).ToList();
     if (zuLang.Count > 0 &&
         !await Fragen(
           "Brieftext zu lang bei " + Anzahl(zuLang.Count, "Zeile", "Zeilen"),

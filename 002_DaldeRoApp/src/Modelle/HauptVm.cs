@@ -794,7 +794,6 @@ public sealed class HauptVm : Beobachtbar, IDisposable
     {
       BildVerwerfen();
       VorschauTitel = "";
-      VorschauAktuell = true;
       VorschauSetzen(null, false, HatListe ? "Keine Zeile gewählt." : "Wähle eine Excel- oder CSV-Liste. Hier siehst du dann jede Rechnung, bevor du die PDFs erstellst.");
       return;
     }

@@ -28,14 +28,8 @@ public static class Pruefung
     public const int MaxPlz = 16;                  // PLZ:             bis zu 16 Zeichen
     public const int MaxOrt = 35;                  // Ort:             bis zu 35 Zeichen
     public const int MaxMitteilung = 140;          // die Mitteilung:  bis zu 140 Zeichen
-    /// <summary>
-    /// decimal(lo, mid, hi, negative, scale): 1 scaled by 10^2 is 0.01.
-    /// </summary>
-    public static readonly decimal MinBetrag = new(1, 0, 0, false, 2);          // 0.01
-    /// <summary>
-    /// 23 × 2^32 + 1215752191 = 99 999 999 999, scaled by 10^2 gives 999999999.99.
-    /// </summary>
-    public static readonly decimal MaxBetrag = new(1215752191, 23, 0, false, 2); // 999999999.99
+    public static readonly decimal MinBetrag = 0.01m;
+    public static readonly decimal MaxBetrag = 999_999_999.99m;
 
     /// <summary>
     /// Liefert alle Meldungen auf Deutsch. Leere Liste heisst: die Rechnung ist in Ordnung.
@@ -223,7 +217,7 @@ public static class Pruefung
                 }
 
                 // 21 bis 26 Ziffern sind wohl ein Tippfehler; kürzere ergänzt die App mit Nullen und Prüfziffer
-                if (referenz.Length is > 20 and < 27)
+                if (referenz.Length is > Pruefziffern.MaxEigeneNummer and < 27)
                 {
                     h.Add(new("Referenz", $"Die QR-Referenz hat 27 Ziffern, hier sind es {referenz.Length}. Fehlt eine Ziffer? Vergleiche sie mit deiner Rechnung."));
                     return;

@@ -154,7 +154,7 @@ public static class Pruefziffern
         {
             // Only own numbers up to 20 digits are completed. Longer ones, including a full
             // 27-digit reference, are left as typed so that no second check digit is added.
-            if (k.Length > Pruefziffern.MaxEigeneNummer || !NurZiffern(k)) return k;
+            if (k.Length > MaxEigeneNummer || !NurZiffern(k)) return k;
             return QrReferenzAus(k) ?? k;
         }
         // SCOR: mit RF bleibt sie, sonst wird die Prüfziffer ergänzt.

@@ -16,12 +16,12 @@ public static class Texte
     public static bool IstErlaubt(Rune r)
     {
         // Values are whole code points, so a character outside the BMP is tested once rather than
-        // as two surrogate halves. The second range stops at 254, so U+00FF is refused.
+        // as two surrogate halves. The second range stops at 0xFE, so U+00FF is refused.
         var c = r.Value;
-        return (c is >= 32 and <= 126)
-            || (c is >= 160 and <= 254)
-            || (c is >= 256 and <= 383)
-            || (c is >= 536 and <= 539)
+        return (c is >= 0x20 and <= 0x7E)
+            || (c is >= 0xA0 and <= 0xFE)
+            || (c is >= 0x100 and <= 0x17F)
+            || (c is >= 0x218 and <= 0x21B)
             || c == 0x20AC;
     }
 
@@ -48,13 +48,13 @@ public static class Texte
     public static string Bereinigt(string text)
     {
         if (string.IsNullOrEmpty(text)) return "";
-        var ltn = new StringBuilder(text.Length);
+        var sb = new StringBuilder(text.Length);
         // FormC runs first so that a letter plus a combining accent becomes one precomposed
         // character inside the allowed range. Without it, the combining mark alone would count as
         // forbidden.
         foreach (var r in text.Normalize(NormalizationForm.FormC).EnumerateRunes())
         {
-            ltn.Append(r.Value switch
+            sb.Append(r.Value switch
             {
                 '‘' or '’' or '‚' or '′' => "'",
                 '“' or '”' or '„' or '″' => "\"",
@@ -67,7 +67,7 @@ public static class Texte
         }
         // Tabs and breaks are already spaces here, so one collapse covers them. The loop repeats
         // until no pair remains: four spaces become two, then one.
-        var s = ltn.ToString();
+        var s = sb.ToString();
         while (s.Contains("  ", StringComparison.Ordinal)) s = s.Replace("  ", " ", StringComparison.Ordinal);
         return s.Trim();
     }
@@ -111,11 +111,11 @@ public static class Texte
     /// <summary>Die Postleitzahl, wie sie aufs Blatt gehört — ohne vorangestellten Ländercode (CH-8004 wird 8004).</summary>
     public static string PlzBereinigt(string? plz)
     {
-        var sein = Bereinigt(plz);
+        var bereinigt = Bereinigt(plz);
         // Accepts 1–3 letters, an optional hyphen and 3–6 digits: "CH-8004" and "CH 8004" both
         // give "8004". Any other shape is returned cleaned but otherwise as typed.
-        var m = Regex.Match(sein, @"^[A-Za-z]{1,3}\s*-?\s*(\d{3,6})$");
-        return m.Success ? m.Groups[1].Value : sein;
+        var m = Regex.Match(bereinigt, @"^[A-Za-z]{1,3}\s*-?\s*(\d{3,6})$");
+        return m.Success ? m.Groups[1].Value : bereinigt;
     }
 
     /// <summary>Der Ländercode vor der Postleitzahl (CH-8004); null, wenn keiner dran ist

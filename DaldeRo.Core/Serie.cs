@@ -34,7 +34,7 @@ public static class Serie
             {
                 // Swap only if the street has no number but Zusatz does. The former street text
                 // then becomes the Zusatz and is appended to the name.
-                if (nr.Length == 0 && Spalten.StrasseTrennen(strasse).Item2.Length == 0 && Spalten.StrasseTrennen(zusatz).Item2.Length > 0)
+                if (nr.Length == 0 && Spalten.StrasseTrennen(strasse).Nummer.Length == 0 && Spalten.StrasseTrennen(zusatz).Nummer.Length > 0)
                     (strasse, zusatz) = (zusatz, strasse);   // die Hausnummer steht im Zusatz
                 if (zusatz.Length > 0) name = name.Length == 0 ? zusatz : name + ", " + zusatz;
             }
@@ -54,21 +54,21 @@ public static class Serie
             }
             // The country comes from the column, then from the combined column, then from the
             // postcode, and finally defaults to CH.
-            if (land.Length == 0) if (Texte.PlzLand(plz) is { } amtsLand) land = amtsLand;
+            if (land.Length == 0 && Texte.PlzLand(plz) is { } amtsLand) land = amtsLand;
             if (land.Length == 0) land = "CH";
             // Currency precedence runs from the Währung cell, to the currency in the amount
             // header, to the template. An invalid cell keeps the earlier value and adds a hint.
-            var waehrung = sp.TryGetValue(Spaltenart.Betrag, out var betragsSpalte) ? Spalten.WaehrungAusKopf(t.Kopf[betragsSpalte]) : (Waehrung?)null;
-            var hz = waehrung ?? vorlage.Waehrung;
+            var waehrung = sp.TryGetValue(Spaltenart.Betrag, out var betragsSpalte) ? Spalten.WaehrungAusKopf(t.Kopf[betragsSpalte]) : null;
+            var rechnungsWaehrung = waehrung ?? vorlage.Waehrung;
             if (W(Spaltenart.Waehrung) is { Length: > 0 } ws)
             {
-                if (Texte.WaehrungLesen(ws) is { } w) hz = w;
+                if (Texte.WaehrungLesen(ws) is { } w) rechnungsWaehrung = w;
                 else m.Add(new Hinweis("Waehrung", $"«{ws}» ist keine erlaubte Währung. Erlaubt sind CHF und EUR."));
             }
             // The template amount applies only when there is no amount column. With one, an empty
             // cell means no amount plus a hint, "offen" means no amount without a hint, and 0
             // marks the row as getting no bill.
-            var betrag = (decimal?)vorlage.Betrag;
+            var betrag = vorlage.Betrag;
             var ohneRechnung = false;
             if (sp.ContainsKey(Spaltenart.Betrag))
             {
@@ -81,8 +81,8 @@ public static class Serie
                     {
                         betrag = Texte.BetragLesen(roh);
                         if (betrag == 0) ohneRechnung = true;
-                        if (Texte.WaehrungImBetrag(roh) is { } inTabelle && inTabelle != hz)
-                            m.Add(new Hinweis("Betrag", $"In der Zelle steht {inTabelle}, die Rechnung wäre aber in {hz}. Nimm eine Spalte «Währung» oder lass {inTabelle} in der Zelle weg."));
+                        if (Texte.WaehrungImBetrag(roh) is { } inTabelle && inTabelle != rechnungsWaehrung)
+                            m.Add(new Hinweis("Betrag", $"In der Zelle steht {inTabelle}, die Rechnung wäre aber in {rechnungsWaehrung}. Nimm eine Spalte «Währung» oder lass {inTabelle} in der Zelle weg."));
                     }
                     catch (FormatException e) { betrag = null; m.Add(new Hinweis("Betrag", e.Message)); }
                 }
@@ -93,7 +93,7 @@ public static class Serie
             {
                 Zahler = new Adresse { Name = name, Strasse = strasse, Hausnummer = nr, Plz = plz, Ort = ort, Land = land },
                 Betrag = betrag,
-                Waehrung = hz,
+                Waehrung = rechnungsWaehrung,
                 Mitteilung = mitteilung,
                 Referenz = referenz,
             };
@@ -174,10 +174,10 @@ public static class Serie
         // With exactly one currency among created bills, it goes into the header and the per-row
         // currency column is dropped.
         var waehrung = waehrungen.Count == 1 ? waehrungen[0].ToString() : null;   // in der Überschrift, nicht bei jeder Rechnung
-        var mitHinweis = t.Zeilen.Any(z => !erstellt.Contains(z.Item1));     // erst wenn es einen gibt
+        var mitHinweis = t.Zeilen.Any(z => !erstellt.Contains(z.Zeile));     // erst wenn es einen gibt
         var kopf = t.Kopf.ToList();
         // Pads to the widest row so the appended columns line up.
-        var anzahl = Math.Max(kopf.Count, t.Zeilen.Count == 0 ? 0 : t.Zeilen.Max(z => z.Item2.Count));
+        var anzahl = Math.Max(kopf.Count, t.Zeilen.Count == 0 ? 0 : t.Zeilen.Max(z => z.Werte.Count));
         while (kopf.Count < anzahl) kopf.Add("");
         // Index of the first appended column, the invoice amount.
         var vermerk = kopf.Count;

@@ -38,7 +38,7 @@ public static partial class Spalten
         // ß has no decomposed form, so it is replaced first. FormD then splits accents into marks
         // that the loop drops, so "Straße & Nr." becomes "strassenr".
         string normalisiert = text.Trim().ToLowerInvariant().Replace("ß", "ss").Normalize(NormalizationForm.FormD);
-        var nurBuchstaben = new System.Text.StringBuilder(normalisiert.Length);
+        var nurBuchstaben = new StringBuilder(normalisiert.Length);
 
         foreach (char zeichen in normalisiert)
         {
@@ -78,7 +78,7 @@ public static partial class Spalten
             }
         }
 
-        static bool KurzNr(string hv) => hv is "nr" or "no" or "numero";
+        static bool KurzNr(string schluessel) => schluessel is "nr" or "no" or "numero";
 
         // Steht direkt hinter der Strasse eine kurz „Nr“ genannte Spalte, ist sie die Hausnummer
         if (zuordnung.TryGetValue(Spaltenart.Strasse, out int str)
@@ -128,7 +128,7 @@ public static partial class Spalten
                 int Jahreszahl(int i)
                 {
                     // Eine Jahreszahl wie „2026“ in „Mitgliederbeitrag 2026 CHF“ zeigt, welche Spalte die neuere ist
-                    Match treffer = System.Text.RegularExpressions.Regex.Match(kopf[i], @"\b(19|20)\d{2}\b");
+                    Match treffer = Regex.Match(kopf[i], @"\b(19|20)\d{2}\b");
                     return treffer is { Success: true } ? int.Parse(treffer.Value, CultureInfo.InvariantCulture) : 0;
                 }
 

@@ -47,10 +47,10 @@ public sealed class Tabelle
         // header names are skipped, missing cells become "", and cells beyond the header are
         // ignored.
         var werte = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        var ins = Zeilen[index].Werte;
+        var zellen = Zeilen[index].Werte;
         for (int i = 0; i < Kopf.Count; i++)
             if (Kopf[i].Length > 0)
-                werte.TryAdd(Kopf[i], i < ins.Count ? ins[i] : "");
+                werte.TryAdd(Kopf[i], i < zellen.Count ? zellen[i] : "");
         return werte;
     }
 

@@ -47,13 +47,12 @@ public static class Zeichner
     private static bool BriefZeichnen(ICanvas c, Rechnung r, Brief brief, IReadOnlyDictionary<string, string>? werte)
     {
         const double hoehe = 297;
-        double y;
         bool passt = true;
 
         // Empfängeradresse oben links.
         Adresse e = r.Empfaenger;
         // Starts 18 mm below the top edge (y 279).
-        y = hoehe - 18;
+        double y = hoehe - 18;
         // The name is always printed, even when empty. AdressZeilen is called without the name so
         // it does not appear twice.
         c.PutText(Zeile(e.Name), Rand, y, 9, false);
@@ -132,8 +131,7 @@ public static class Zeichner
                 // of the text is not printed.
                 if (y < BriefUnten)
                 {
-                    passt = false;
-                    return passt;
+                    return false;
                 }
                 c.PutText(zeile, Rand, y, schrift, false);
                 y -= zeilenhoehe;

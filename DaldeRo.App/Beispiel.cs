@@ -6,7 +6,7 @@ namespace DaldeRo.App;
 public static class Beispiel
 {
     /// <summary>
-    /// The self-test also checks this value literally at the start of the QR text.
+    /// The self-test also checks this value at the start of the QR text.
     /// </summary>
     public const string QrIban = "CH4431999123000889012";
 

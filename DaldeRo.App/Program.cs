@@ -7,7 +7,7 @@ namespace DaldeRo.App;
 
 public static class Program
 {
-    [System.STAThread]
+    [STAThread]
     public static int Main(string[] args)
     {
         string? daten = null;
@@ -51,7 +51,7 @@ public static class Program
     /// false, wenn schon ein Prozess auf diesem Datenordner den Zugriff hält.
     /// Lässt sich der Ordner nicht anlegen oder die Sperrdatei nicht öffnen, gilt das nicht als zweiter Start.
     /// </summary>
-    public static bool SperreBelegen(string? daten, out System.IO.FileStream? sperre)
+    public static bool SperreBelegen(string? daten, out FileStream? sperre)
     {
         sperre = null;
         Datenordner ordner;
@@ -98,7 +98,7 @@ public static class Fehlerprotokoll
     /// </summary>
     public static void Festlegen(string ordner)
     {
-        lock (Sperre) _datei = System.IO.Path.Combine(ordner, "Fehler.log");
+        lock (Sperre) _datei = Path.Combine(ordner, "Fehler.log");
     }
 
     /// <summary>Meldet die Handler für unbehandelte Ausnahmen und unbeobachtete Fehler von Hintergrundaufgaben an.</summary>
@@ -120,12 +120,12 @@ public static class Fehlerprotokoll
     {
         lock (Sperre)
         {
-            var pfad = _datei ?? System.IO.Path.Combine(System.IO.Path.GetTempPath(), "DaldeRo-Fehler.log");
+            var pfad = _datei ?? Path.Combine(Path.GetTempPath(), "DaldeRo-Fehler.log");
             try
             {
-                if (System.IO.File.Exists(pfad) && new System.IO.FileInfo(pfad).Length > MaxBytes)
-                    System.IO.File.Move(pfad, pfad + ".alt", overwrite: true);
-                System.IO.File.AppendAllText(pfad,
+                if (File.Exists(pfad) && new FileInfo(pfad).Length > MaxBytes)
+                    File.Move(pfad, pfad + ".alt", overwrite: true);
+                File.AppendAllText(pfad,
                     $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{wo}] {e}\n\n",
                     new System.Text.UTF8Encoding(false));
             }

@@ -57,8 +57,7 @@ public static class Selbsttest
         Schritt("QR-Code-Inhalt", () =>
         {
             string text = QrRechnung.QrText(Beispiel.Rechnung);
-            // The expected start repeats Beispiel.QrIban; changing one means changing the other.
-            if (!text.StartsWith("SPC\n0200\n1\nCH4431999123000889012\n", StringComparison.Ordinal) || !text.EndsWith("EPD", StringComparison.Ordinal))
+            if (!text.StartsWith($"SPC\n0200\n1\n{Beispiel.QrIban}\n", StringComparison.Ordinal) || !text.EndsWith("EPD", StringComparison.Ordinal))
                 throw new InvalidOperationException("Unerwarteter Inhalt.");
             return $"{text.Length} Zeichen";
         });

@@ -20,8 +20,7 @@ public sealed class DateiDienst : IDateiDienst
 
     public async Task<string?> ListeWaehlenAsync()
     {
-        // StorageProvider belongs to TopLevel; a Window always is one, so this cast cannot fail.
-        var provider = ((TopLevel)_fenster).StorageProvider;
+        var provider = _fenster.StorageProvider;
         var datei = await provider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Liste wählen (Excel oder CSV)",
@@ -36,7 +35,7 @@ public sealed class DateiDienst : IDateiDienst
 
     public async Task<string?> PdfSpeichernUnterAsync(string vorschlag)
     {
-        var provider = ((TopLevel)_fenster).StorageProvider;
+        var provider = _fenster.StorageProvider;
         var datei = await provider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = "PDF speichern",
@@ -52,7 +51,7 @@ public sealed class DateiDienst : IDateiDienst
 
     public async Task<string?> VorlageSpeichernUnterAsync(string vorschlag)
     {
-        var provider = ((TopLevel)_fenster).StorageProvider;
+        var provider = _fenster.StorageProvider;
         var datei = await provider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = "Vorlage speichern",
@@ -67,7 +66,7 @@ public sealed class DateiDienst : IDateiDienst
 
     public async Task<string?> OrdnerWaehlenAsync(string titel)
     {
-        var provider = ((TopLevel)_fenster).StorageProvider;
+        var provider = _fenster.StorageProvider;
         var ordner = await provider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
             Title = titel,

@@ -292,9 +292,9 @@ public sealed class HauptVm : Beobachtbar, IDisposable
   public FeldVm Referenz { get; }
   public FeldVm Mitteilung { get; }
   /// <summary>
-  /// Length after Texte.Bereinigt, measured against the limit of 140 shown.
+  /// Length after Texte.Bereinigt, measured against the limit shown.
   /// </summary>
-  public string MitteilungZaehler => $"{Texte.Bereinigt(Mitteilung.Wert).Length} / 140";
+  public string MitteilungZaehler => $"{Texte.Bereinigt(Mitteilung.Wert).Length} / {Pruefung.MaxMitteilung}";
   public string BetragLabel => IstSerie
     ? BetragSpalte is null ? "Betrag für alle Zeilen (leer = offen)" : $"Betrag: aus der Spalte «{BetragSpalte}» der Liste"
     : "Betrag (leer = offen, z. B. für Spenden)";
@@ -416,8 +416,8 @@ public sealed class HauptVm : Beobachtbar, IDisposable
     Ausgabeformat.ZahlteilMitEmpfangsschein => "Ohne A4-Seite: nur Empfangsschein und Zahlteil mit der Trennlinie darüber (210 × 110 mm). Zum Einfügen in ein eigenes Dokument.",
     _ => "Nur der Zahlteil ohne Empfangsschein.",
   };
-  public double PapierBreite => QrRechnung.Seite(Format).Item1;
-  public double PapierHoehe => QrRechnung.Seite(Format).Item2;
+  public double PapierBreite => QrRechnung.Seite(Format).W;
+  public double PapierHoehe => QrRechnung.Seite(Format).H;
 
   private Wahl<Sprache> _sprache;
   public Wahl<Sprache> GewaehlteSprache
@@ -673,7 +673,7 @@ public sealed class HauptVm : Beobachtbar, IDisposable
 
   public Befehl Ueber { get; }
   public static string Version =>
-    typeof(HauptVm).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+    typeof(HauptVm).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
       ?.InformationalVersion.Split('+')[0] ?? "";
 
   public static string Lizenzen()

@@ -226,7 +226,7 @@ public sealed class SerienZeileVm : Beobachtbar
     public bool IstOk => Zeile.IstOk;
     public bool HatFehler => Zeile.Hinweise.Count > 0;
     public bool IstOhneRechnung => Zeile.OhneRechnung && Zeile.Hinweise.Count == 0;
-    public double Deckkraft => IstOhneRechnung ? 0.55D : 1D;
+    public double Deckkraft => IstOhneRechnung ? 0.55 : 1;
     /// <summary>
     /// Example: three hints give the first text plus " (und 2 weitere Hinweise)".
     /// </summary>
